@@ -134,10 +134,10 @@ public sealed class MinFraudPlugin :
             return null;
         }
 
-        // The flag is true only for the order-created event; every other event is scored as a
-        // plain signal check.
+        // The flag is true only for the registration event, sent as an account creation; every
+        // other event, a new order among them, is sent as a purchase.
         var check = new SignalCheck(
-            context.Event == FraudScoringEvent.OrderCreated,
+            context.Event == FraudScoringEvent.Registration,
             context.IpAddress,
             context.EmailDomain,
             context.BillingCountry);
