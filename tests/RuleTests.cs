@@ -1,8 +1,8 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Store;
-using Microsoft.Extensions.Logging.Abstractions;
 using Renrelia.Plugins.MinFraud.Screening;
 using Renrelia.Plugins.MinFraud.Settings;
 using Renrelia.Plugins.MinFraud.Vendor;
@@ -104,7 +104,7 @@ public sealed class RuleTests
 
         var result = await Screen(vendor, store);
 
-        Assert.Equal((Verdict.Review, VerdictReason.StoredRecordUnreadable), (result.Verdict, result.Reason));
+        Assert.Equal(("review", "stored_record_unreadable"), result);
         Assert.Empty(vendor.Requests);
     }
 
@@ -120,22 +120,18 @@ public sealed class RuleTests
         clock.Now += TimeSpan.FromMinutes(5);
         var screened = await Screen(vendor, store);
 
-        Assert.Equal((Verdict.Review, VerdictReason.InProgress), (held.Verdict, held.Reason));
-        Assert.Equal(VerdictReason.RiskScore, screened.Reason);
+        Assert.Equal(("review", "in_progress"), held);
+        Assert.Equal("risk_score", screened.Reason);
         Assert.Single(vendor.Requests);
         Assert.Null(await store.GetAsync("minfraud.claim.1", default));
     }
 
-    private static Task<ScreeningResult> Screen(TestVendor vendor, IPluginStore store) =>
-        new OrderScreener(
-            new MinFraudClient(() => vendor.CreateClient("test"), new(TimeProvider.System), MinFraudClient.ProductionAddress),
-            TimeProvider.System,
-            NullLogger<OrderScreener>.Instance)
-        .ScreenAsync(
-            MinFraudSettingsReader.Read(Panel.Settings(), "maxmind-minfraud").Settings!,
-            new ScreeningOrder(1, "a@example.com", null!, null!, 10m, "USD"),
-            store,
-            default);
+    private static async Task<(string? Verdict, string? Reason)> Screen(TestVendor vendor, IPluginStore store)
+    {
+        var row = Panel.Json(await Panel.Plugin(vendor).HandleAsync(
+            Panel.Call(store, PluginRouteMethod.Post, "/invoices/{invoiceId}/screen", "1"), default));
+        return (row.GetProperty("verdict").GetString(), row.GetProperty("reason").GetString());
+    }
 
     private sealed class StepClock : TimeProvider
     {

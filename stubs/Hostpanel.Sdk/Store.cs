@@ -32,7 +32,7 @@ public sealed class InMemoryPluginStore(TimeProvider time) : IPluginStoreAdvance
     {
         lock (_entries)
         {
-            return Task.FromResult(Live(key) ? _entries[key].Value : null);
+            return Task.FromResult(Live(key));
         }
     }
 
@@ -63,7 +63,7 @@ public sealed class InMemoryPluginStore(TimeProvider time) : IPluginStoreAdvance
     {
         lock (_entries)
         {
-            if (Live(key))
+            if (Live(key) is not null)
             {
                 return Task.FromResult(false);
             }
@@ -74,6 +74,8 @@ public sealed class InMemoryPluginStore(TimeProvider time) : IPluginStoreAdvance
     }
 
     // An expired entry reads as absent.
-    private bool Live(string key) =>
-        _entries.TryGetValue(key, out var entry) && (entry.Expires is not { } expires || time.GetUtcNow() < expires);
+    private string? Live(string key) =>
+        _entries.TryGetValue(key, out var entry) && (entry.Expires is not { } expires || time.GetUtcNow() < expires)
+            ? entry.Value
+            : null;
 }

@@ -35,19 +35,19 @@ app.MapPost("/minfraud/v2.0/{service:regex(^(score|insights)$)}", async (string 
         return Results.Json(new { code = "AUTHORIZATION_INVALID", error = "Invalid account ID or license key." }, statusCode: 401);
     }
 
-    JsonObject query;
+    JsonNode? body;
     try
     {
-        if (await JsonNode.ParseAsync(request.Body) is not JsonObject body)
-        {
-            return BadJson();
-        }
-
-        query = body;
+        body = await JsonNode.ParseAsync(request.Body);
     }
     catch (System.Text.Json.JsonException)
     {
-        return BadJson();
+        body = null;
+    }
+
+    if (body is not JsonObject query)
+    {
+        return Results.Json(new { code = "JSON_INVALID", error = "The request body is not a JSON object." }, statusCode: 400);
     }
 
     var network = IPAddress.TryParse(Text(query["device"]?["ip_address"]), out var ip)
@@ -79,9 +79,6 @@ app.MapPost("/minfraud/v2.0/{service:regex(^(score|insights)$)}", async (string 
 });
 
 app.Run();
-
-static IResult BadJson() =>
-    Results.Json(new { code = "JSON_INVALID", error = "The request body is not a JSON object." }, statusCode: 400);
 
 static string? Text(JsonNode? node) =>
     node is JsonValue value && value.TryGetValue<string>(out var text) ? text : null;
