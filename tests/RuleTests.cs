@@ -126,6 +126,18 @@ public sealed class RuleTests
         Assert.Null(await store.GetAsync("minfraud.claim.1", default));
     }
 
+    [Fact]
+    public async Task ScreenerReleasesTheClaimWhenTheReReadFails()
+    {
+        var vendor = new TestVendor();
+        var store = new StoreFailingTheReRead();
+
+        await Assert.ThrowsAsync<IOException>(() => Screen(vendor, store));
+        var screened = await Screen(vendor, store);
+
+        Assert.Equal("risk_score", screened.Reason);
+    }
+
     private static async Task<(string? Verdict, string? Reason)> Screen(TestVendor vendor, IPluginStore store)
     {
         var row = Panel.Json(await Panel.Plugin(vendor).HandleAsync(
@@ -138,5 +150,21 @@ public sealed class RuleTests
         public DateTimeOffset Now { get; set; } = DateTimeOffset.UnixEpoch;
 
         public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    // A store without set-if-absent whose second read of a verdict fails.
+    private sealed class StoreFailingTheReRead : IPluginStore
+    {
+        private readonly InMemoryPluginStore _entries = new(TimeProvider.System);
+        private int _verdictReads;
+
+        public Task<string?> GetAsync(string key, CancellationToken ct) =>
+            key.StartsWith("minfraud.verdict.", StringComparison.Ordinal) && ++_verdictReads == 2
+                ? throw new IOException("store unavailable")
+                : _entries.GetAsync(key, ct);
+
+        public Task SetAsync(string key, string value, CancellationToken ct) => _entries.SetAsync(key, value, ct);
+
+        public Task RemoveAsync(string key, CancellationToken ct) => _entries.RemoveAsync(key, ct);
     }
 }

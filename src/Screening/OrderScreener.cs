@@ -57,18 +57,17 @@ public sealed class OrderScreener
                 order.InvoiceId, Verdict.Review, VerdictReason.InProgress, RiskScore: null, VendorResponseId: null, _time.GetUtcNow());
         }
 
-        // A verdict stored between the read above and the claim.
-        var raced = await ScreeningRecords.ReadAsync(store, order.InvoiceId, ct).ConfigureAwait(false);
-        if (raced is not null)
-        {
-            // This path never reaches the finally below, so the claim is released here.
-            await ScreeningRecords.ReleaseAsync(store, order.InvoiceId, ct).ConfigureAwait(false);
-            return raced;
-        }
-
         ScreeningResult result;
         try
         {
+            // A verdict stored between the read above and the claim; the finally below releases
+            // the claim on this path too.
+            var raced = await ScreeningRecords.ReadAsync(store, order.InvoiceId, ct).ConfigureAwait(false);
+            if (raced is not null)
+            {
+                return raced;
+            }
+
             result = await LookUpAsync(settings, order, ct).ConfigureAwait(false);
             // The verdict is stored before the claim is released, so a screen that claims next
             // finds it in the re-read above. A vendor failure's review verdict is stored too, and
@@ -77,8 +76,8 @@ public sealed class OrderScreener
         }
         finally
         {
-            // Runs even when the lookup or the write throws. CancellationToken.None lets the
-            // release go ahead even after the request's token is cancelled.
+            // Runs even when the re-read, the lookup or the write throws. CancellationToken.None
+            // lets the release go ahead even after the request's token is cancelled.
             await ScreeningRecords.ReleaseAsync(store, order.InvoiceId, CancellationToken.None).ConfigureAwait(false);
         }
 
