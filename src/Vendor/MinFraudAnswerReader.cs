@@ -69,7 +69,7 @@ public static class MinFraudAnswerReader
             return new MinFraudAnswer(id.ToString("D"), risk, ReadDisposition(root))
             {
                 IpCountry = ReadIpCountry(root),
-                IsAnonymousIp = ReadAnonymous(root) ? true : false,
+                IsAnonymousIp = ReadAnonymous(root),
             };
         }
     }
