@@ -47,7 +47,7 @@ public static class ScreeningRecords
         ArgumentNullException.ThrowIfNull(result);
         // Enums are stored as their numbers under version 1, the only version Parse accepts.
         var text = JsonSerializer.Serialize(new StoredScreening(
-            1, (int)result.Verdict, (int)result.Reason,
+            StoredScreening.CurrentVersion, (int)result.Verdict, (int)result.Reason,
             result.RiskScore, result.VendorResponseId, result.ScreenedAt));
         return store.SetAsync(VerdictKey(result.InvoiceId), text, ct);
     }
@@ -109,7 +109,7 @@ public static class ScreeningRecords
 
         // Any other version, or a number outside the enums as defined here, reads as unreadable
         // rather than becoming an undefined enum value.
-        return stored is not { Version: 1 }
+        return stored is not { Version: StoredScreening.CurrentVersion }
             || !Enum.IsDefined(typeof(Verdict), stored.Verdict)
             || !Enum.IsDefined(typeof(VerdictReason), stored.Reason)
                 ? null

@@ -236,7 +236,7 @@ public sealed record RiskThresholds
     {
         // Must accept exactly what the constructor accepts, since Read relies on this check to
         // avoid its exceptions.
-        return review is >= 0 and <= 100 && reject is >= 0 and <= 100 && review <= reject;
+        return review is >= Minimum and <= Maximum && reject is >= Minimum and <= Maximum && review <= reject;
     }
 }
 
